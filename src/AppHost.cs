@@ -160,7 +160,7 @@ internal sealed class AppHost : Form
         return (n, bad);
     }
 
-    void Tell(List<string> bad) => ValnovikDialogs.Note(EditorForm.All.LastOrDefault() as IWin32Window ?? this,
+    internal void Tell(List<string> bad) => ValnovikDialogs.Note(EditorForm.All.LastOrDefault() as IWin32Window ?? this,
         Program.Product.DisplayName, "Some files could not be opened",
         string.Join("\n", bad), TaskDialogIcon.Warning);
 

@@ -67,8 +67,11 @@ internal static class Ppt
 
     private static object? App()
     {
+        Guid clsid;
         // A non-zero answer means PowerPoint is not registered, so there is nothing to look up.
-        if (CLSIDFromProgID("PowerPoint.Application", out var clsid) != 0) return null;
+        // Without the COM libraries (Mono), the stand-in in stubs/PowerPoint takes PowerPoint's place.
+        try { if (CLSIDFromProgID("PowerPoint.Application", out clsid) != 0) return null; }
+        catch (DllNotFoundException) { return PowerPoint.Application.Running(); }
         // With PreserveSig off, a failed HRESULT arrives as a COMException, and that happens when
         // no PowerPoint is running.
         try { GetActiveObject(ref clsid, nint.Zero, out var o); return o; }

@@ -661,7 +661,7 @@ public static class Psd
     }
 
     /// <summary>The merged picture saved with the file, with its width and height.</summary>
-    public static (byte[], int, int)? Merged(byte[] data)
+    public static (byte[] rgba, int w, int h)? Merged(byte[] data)
     {
         try
         {

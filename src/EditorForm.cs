@@ -82,7 +82,7 @@ internal sealed class EditorForm : Form
         }
 
         All.Add(this);
-        _ = LoadJob(job);
+        LoadJob(job);
     }
 
     public void Front()
@@ -101,14 +101,14 @@ internal sealed class EditorForm : Form
 
     /// <summary>Shows the job; a PowerPoint job is taken from its slide first, and when that fails the editor
     /// keeps what it had.</summary>
-    public async Task LoadJob(Job? j)
+    public void LoadJob(Job? j)
     {
         if (j == null) { LoadJobNone(); return; }
         if (j.Mode == "ppt" && j.Image.Length == 0)
         {
-            UseWaitCursor = true;
-            var why = await Ppt.Do(j.Grab);
-            UseWaitCursor = false;
+            // The grab hands the picture over on the clipboard. Under Mono the X11 clipboard is not safe
+            // while this thread reads X events at the same time, so this thread waits for it unpumped.
+            var why = Ppt.Do(j.Grab).GetAwaiter().GetResult();
             if (why != null)
             {
                 ValnovikDialogs.Note(this, Program.Product.DisplayName, "The picture could not be taken from PowerPoint", why, TaskDialogIcon.Warning);

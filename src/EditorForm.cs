@@ -275,24 +275,9 @@ internal sealed class EditorForm : Form
             File.WriteAllBytes(staged, bytes);
             var dir = Path.Combine(Paths.Projects, id);
             Directory.CreateDirectory(dir);
-            var entries = new List<Dictionary<string, object>>();
-            for (var i = 0; i < _layers.Count; i++)
-            {
-                var l = _layers[i];
-                var entry = new Dictionary<string, object>
-                {
-                    ["file"] = $"layer{i}.png", ["name"] = l.Name, ["named"] = true, ["visible"] = l.Visible,
-                    ["opacity"] = l.Opacity, ["blend"] = l.Blend, ["kind"] = "pixel",
-                };
-                File.WriteAllBytes(Path.Combine(dir, $"layer{i}.png"), Img.Png(l.Rgba, _w, _h));
-                if (l.Mask != null)
-                {
-                    File.WriteAllBytes(Path.Combine(dir, $"mask{i}.png"), Img.Png(Psd.GreyToRgba(l.Mask, _w, _h), _w, _h));
-                    entry["mask"] = $"mask{i}.png";
-                    entry["maskOn"] = l.MaskOn;
-                }
-                entries.Add(entry);
-            }
+            var files = new Dictionary<string, byte[]>();
+            var entries = _layers.Select((l, i) => Job.Entry(l, i, _w, _h, files)).ToList();
+            foreach (var f in files) File.WriteAllBytes(Path.Combine(dir, f.Key), f.Value);
             // The picture as it came from the slide is kept once, before any edit was applied over it.
             var original = Path.Combine(dir, "original.png");
             if (!File.Exists(original) && Img.Decode(j.Image) is { } o) File.WriteAllBytes(original, Img.Png(o.rgba, o.w, o.h));

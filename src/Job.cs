@@ -119,29 +119,7 @@ internal sealed class Job
             {
                 var layers = new List<Dictionary<string, object>>();
                 for (var i = 0; i < doc.Layers.Count; i++)
-                {
-                    var layer = doc.Layers[i];
-                    var entry = new Dictionary<string, object>
-                    {
-                        ["file"] = $"layer{i}.png",
-                        ["name"] = layer.Name,
-                        ["named"] = true,
-                        ["visible"] = layer.Visible,
-                        ["opacity"] = layer.Opacity,
-                        ["blend"] = layer.Blend,
-                        ["kind"] = "pixel",
-                    };
-                    // Every layer and mask is stored at the document's full size. mask{i} belongs
-                    // to layer{i}.
-                    job.PsdFiles[$"layer{i}.png"] = Img.Png(layer.Rgba, doc.W, doc.H);
-                    if (layer.Mask != null)
-                    {
-                        job.PsdFiles[$"mask{i}.png"] = Img.Png(Core.Psd.GreyToRgba(layer.Mask, doc.W, doc.H), doc.W, doc.H);
-                        entry["mask"] = $"mask{i}.png";
-                        entry["maskOn"] = layer.MaskOn;
-                    }
-                    layers.Add(entry);
-                }
+                    layers.Add(Entry(doc.Layers[i], i, doc.W, doc.H, job.PsdFiles));
                 job.PsdManifest = new Dictionary<string, object> { ["v"] = 1, ["w"] = doc.W, ["h"] = doc.H, ["layers"] = layers };
                 Log.W($"open {job.Name}: {layers.Count} layer(s) from the PSD");
             }
@@ -152,6 +130,32 @@ internal sealed class Job
             }
         }
         return (job, null);
+    }
+
+    /// <summary>A layer's manifest entry; its pixels, and its mask's, go into <paramref name="files"/> under the names
+    /// the entry gives.</summary>
+    public static Dictionary<string, object> Entry(Core.Psd.Layer layer, int i, int w, int h, IDictionary<string, byte[]> files)
+    {
+        var entry = new Dictionary<string, object>
+        {
+            ["file"] = $"layer{i}.png",
+            ["name"] = layer.Name,
+            ["named"] = true,
+            ["visible"] = layer.Visible,
+            ["opacity"] = layer.Opacity,
+            ["blend"] = layer.Blend,
+            ["kind"] = "pixel",
+        };
+        // Every layer and mask is stored at the document's full size. mask{i} belongs
+        // to layer{i}.
+        files[$"layer{i}.png"] = Img.Png(layer.Rgba, w, h);
+        if (layer.Mask != null)
+        {
+            files[$"mask{i}.png"] = Img.Png(Core.Psd.GreyToRgba(layer.Mask, w, h), w, h);
+            entry["mask"] = $"mask{i}.png";
+            entry["maskOn"] = layer.MaskOn;
+        }
+        return entry;
     }
 
     /// <summary>Takes the picture from the slide through the add-in. Answers null when it worked, otherwise what is

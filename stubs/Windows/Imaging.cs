@@ -13,10 +13,12 @@ internal enum ColorManagementMode { ColorManageToSRgb }
 
 internal sealed class BitmapTransform { }
 
-internal sealed class BitmapTypedValue(object value, PropertyType type)
+internal sealed class BitmapTypedValue
 {
-    public object Value { get; } = value;
-    public PropertyType Type { get; } = type;
+    public object Value { get; }
+
+    /// <summary>Only ImageQuality is set, always as a Single, so the type is taken as read.</summary>
+    public BitmapTypedValue(object value, PropertyType type) => Value = value;
 }
 
 internal sealed class BitmapPropertySet : Dictionary<string, BitmapTypedValue> { }

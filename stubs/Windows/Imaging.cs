@@ -1,6 +1,8 @@
 // Stand-in for the Windows Runtime's codecs (Windows.Graphics.Imaging): the members that Img
-// calls, backed by System.Drawing. Pixels go in and out as straight RGBA8.
+// calls, backed by System.Drawing, and by ImageSharp for what System.Drawing cannot read. Pixels
+// go in and out as straight RGBA8.
 using System.Drawing.Imaging;
+using SixLabors.ImageSharp.Processing;
 using Windows.Foundation;
 using Windows.Storage.Streams;
 
@@ -38,8 +40,19 @@ internal sealed class BitmapDecoder
     /// <summary>Decodes from the stream's position; the picture is turned upright by its EXIF orientation.</summary>
     public static Task<BitmapDecoder> CreateAsync(IRandomAccessStream s)
     {
-        // Throws ArgumentException for what no codec reads, as the real one fails.
-        var b = new Bitmap(new MemoryStream(((InMemoryRandomAccessStream)s).Rest()));
+        var bytes = ((InMemoryRandomAccessStream)s).Rest();
+        Bitmap b;
+        // libgdiplus reads no WebP and no 32-bit BMP, though it fails only at the first look at the size; ImageSharp
+        // reads them, turns the picture upright and hands it on as PNG. What neither reads throws, as the real one fails.
+        try { b = new Bitmap(new MemoryStream(bytes)); _ = b.Width; }
+        catch (ArgumentException)
+        {
+            using var img = SixLabors.ImageSharp.Image.Load(bytes);
+            img.Mutate(x => x.AutoOrient());
+            var ms = new MemoryStream();
+            img.Save(ms, new SixLabors.ImageSharp.Formats.Png.PngEncoder());
+            b = new Bitmap(ms);
+        }
         if (Array.IndexOf(b.PropertyIdList, 0x0112) >= 0)
             b.RotateFlip(b.GetPropertyItem(0x0112).Value[0] switch
             {

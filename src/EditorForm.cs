@@ -117,19 +117,18 @@ internal sealed class EditorForm : Form
             }
         }
         // The view is built from what the editor page would be told, as it would read it.
-        var web = JsonDocument.Parse(JsonSerializer.Serialize(j.Web(Host))).RootElement;
+        var web = JsonSerializer.SerializeToElement(j.Web(Host));
         Job = j;
-        string S(JsonElement e, string k) => e.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()! : "";
-        _where = S(web, "where");
-        _note = S(web, "note");
+        _where = S(web, "where") ?? "";
+        _note = S(web, "note") ?? "";
         List<Psd.Layer>? layers = null;
         // Layers saved with the slide's picture win over a Photoshop file's; with neither, the picture is one layer.
         foreach (var k in new[] { "project", "psd" })
             if (layers == null && web.TryGetProperty(k, out var p))
-                layers = Layers(p.GetProperty("manifest"), S(p, "base"));
+                layers = Layers(p.GetProperty("manifest"), S(p, "base") ?? "");
         if (layers == null)
         {
-            var d = Serve(S(web, "image")) is { } b ? Img.Decode(b) : null;
+            var d = Serve(S(web, "image") ?? "") is { } b ? Img.Decode(b) : null;
             layers = d == null ? new() : new() { new Psd.Layer { Name = j.Name, Rgba = d.Value.rgba } };
             (_w, _h) = d == null ? (0, 0) : (d.Value.w, d.Value.h);
         }
@@ -168,15 +167,14 @@ internal sealed class EditorForm : Form
         var list = new List<Psd.Layer>();
         foreach (var e in m.GetProperty("layers").EnumerateArray())
         {
-            string? S(string k) => e.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
             bool On(string k) => !(e.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.False);
-            if (S("file") is not { } f || Serve(root + f) is not { } b || Img.Rgba(b, w, h) is not { } px) return null;
+            if (S(e, "file") is not { } f || Serve(root + f) is not { } b || Img.Rgba(b, w, h) is not { } px) return null;
             var l = new Psd.Layer
             {
-                Name = S("name") ?? "Layer", Visible = On("visible"), Blend = S("blend") ?? "source-over", Rgba = px,
+                Name = S(e, "name") ?? "Layer", Visible = On("visible"), Blend = S(e, "blend") ?? "source-over", Rgba = px,
                 Opacity = e.TryGetProperty("opacity", out var o) ? o.GetDouble() : 1,
             };
-            if (S("mask") is { } mk && Serve(root + mk) is { } mb && Img.Rgba(mb, w, h) is { } mp)
+            if (S(e, "mask") is { } mk && Serve(root + mk) is { } mb && Img.Rgba(mb, w, h) is { } mp)
             {
                 l.Mask = Psd.Grey(mp, w, h);
                 l.MaskOn = On("maskOn");
@@ -186,6 +184,9 @@ internal sealed class EditorForm : Form
         (_w, _h) = (w, h);
         return list;
     }
+
+    /// <summary>The string under <paramref name="k"/>, or null.</summary>
+    static string? S(JsonElement e, string k) => e.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
     /// <summary>What the page's host would answer at an address that Job.Web gave, or null.</summary>
     byte[]? Serve(string url)

@@ -69,7 +69,7 @@ internal sealed class AppHost : Form
                 // that fails to read or delete is skipped and left in the folder.
                 File.Delete(f);
             }
-            catch (IOException)
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
                 continue;
             }

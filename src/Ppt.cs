@@ -158,7 +158,7 @@ internal static class Ppt
                 foreach (var f in Clipboard.GetFileDropList())
                     if (f != null && File.Exists(f) && Img.ForWeb(File.ReadAllBytes(f), Path.GetExtension(f)) is { } hit) return hit;
             if (Clipboard.GetImage() is { } img)
-                using (var ms = new MemoryStream()) { img.Save(ms, System.Drawing.Imaging.ImageFormat.Png); return (ms.ToArray(), "image/png"); }
+                using (img) using (var ms = new MemoryStream()) { img.Save(ms, System.Drawing.Imaging.ImageFormat.Png); return (ms.ToArray(), "image/png"); }
         }
         catch (ExternalException) { }
         return null;

@@ -14,7 +14,8 @@ static class Program
     {
         // Links and existing file paths are written as requests before ValnovikApp.Run, so an
         // instance that is already running can take them.
-        foreach (var a in args.Where(IsLink)) Request(a);
+        // A file's path is made full here, since the running instance may have another working folder.
+        foreach (var a in args.Where(IsLink)) Request(File.Exists(a) ? Path.GetFullPath(a) : a);
         // Everything else, including "--" switches, goes on to ValnovikApp.Run.
         var rest = args.Where(a => !IsLink(a)).ToArray();
         return ValnovikApp.Run(Product, rest, () => new AppHost(), f => ((AppHost)f).TakeRequests());

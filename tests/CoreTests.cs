@@ -78,6 +78,12 @@ public class CoreTests
         Assert.Equal("it is CMYK", Psd.Read(psd).FlatWhy);
         Assert.Null(Psd.Merged(psd));
         Assert.Equal(4, Psd.Merged(Make.Psd())!.Value.w);
+        // A whole file of 24000 x 24000 black pixels with no layers: its four bytes a pixel do not fit an array.
+        var row = Enumerable.Repeat(new byte[] { 0x81, 0 }, 187).Append(new byte[] { 0xC1, 0 }).SelectMany(b => b).ToArray();
+        var huge = "8BPS"u8.ToArray().Concat(new byte[] { 0, 1, 0, 0, 0, 0, 0, 0, 0, 3, 0, 0, 0x5D, 0xC0, 0, 0, 0x5D, 0xC0, 0, 8, 0, 3 })
+            .Concat(new byte[12]).Concat(new byte[] { 0, 1 }).Concat(Enumerable.Repeat(new byte[] { 1, 0x78 }, 72000).SelectMany(b => b))
+            .Concat(Enumerable.Repeat(row, 72000).SelectMany(b => b)).ToArray();
+        Assert.Null(Psd.Merged(huge));
     }
 
     [Fact]

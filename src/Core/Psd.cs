@@ -793,6 +793,7 @@ public static class Psd
         var comp = (r.B[12] << 8) | r.B[13];     // channel count from the file header
         // Photoshop allows at most 56 channels.
         if (comp < 1 || comp > 56) throw new Bad($"the saved picture has {comp} channels");
+        if ((long)w * h * 4 > Array.MaxLength) throw new Bad("the saved picture is too big");
         var method = r.U16();
         var planes = new List<byte[]>();
         if (method == 1)

@@ -203,13 +203,13 @@ internal sealed class Job
             }
             else if (pic != null && bitmaps.Contains(pic.Ext) && Img.ForWeb(pic.Data, pic.Ext) is { } web)
             {
-                (PxW, PxH) = Img.Size(web.Item1);
+                (PxW, PxH) = Img.Size(web.data);
                 // A width of 0 means the size could not be read, so the clipboard fallback below
                 // is used instead.
                 if (PxW > 0)
                 {
-                    Image = web.Item1;
-                    Mime = web.Item2;
+                    Image = web.data;
+                    Mime = web.mime;
                     got = true;
                     OrigExt = pic.Ext;
                     // The hash is taken over the slide's own bytes, not the converted ones. Only

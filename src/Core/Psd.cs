@@ -128,7 +128,7 @@ public static class Psd
 
             // The mask as a channel of its own, cut to the part that differs from its fill.
             int fill = 255;
-            (int, int, int, int) maskBox = (0, 0, w, h);
+            (int l, int t, int r, int b) maskBox = (0, 0, w, h);
             if (layer.Mask != null)
             {
                 var (m, mb) = MaskBox(layer.Mask, w, h);
@@ -157,9 +157,8 @@ public static class Psd
             {
                 // 20 bytes: 16 for bounds, the fill byte, the flags byte and 2 pad bytes.
                 e.U32(20);                          // mask data
-                // Order is top, left, bottom, right. The tuple is (l, t, r, b), hence Item2,
-                // Item1, Item4, Item3.
-                e.U32(maskBox.Item2); e.U32(maskBox.Item1); e.U32(maskBox.Item4); e.U32(maskBox.Item3);
+                // Order is top, left, bottom, right.
+                e.U32(maskBox.t); e.U32(maskBox.l); e.U32(maskBox.b); e.U32(maskBox.r);
                 e.U8(fill);                         // colour outside the mask
                 // Bit 1 means disabled. Read sets MaskOn from the same bit.
                 e.U8(layer.MaskOn ? 0 : 2);         // flags: mask disabled
@@ -431,10 +430,7 @@ public static class Psd
             // after the first 18 bytes.
             if (mlen >= 18)
             {
-                var md = (r.I32(), r.I32(), r.I32(), r.I32());
-                var fill = r.U8();
-                var flags = r.U8();
-                c.Mask = (md.Item1, md.Item2, md.Item3, md.Item4, fill, flags);
+                c.Mask = (r.I32(), r.I32(), r.I32(), r.I32(), r.U8(), r.U8());
             }
             r.P = (int)(mend);
 
@@ -521,8 +517,7 @@ public static class Psd
                 var at = r.P;
                 // A mask channel covers the mask's own bounds, not the layer's.
                 var cw = lw; var ch = lh;
-                // Mask bounds are top, left, bottom, right in Item1 to Item4.
-                if (chan == -2 && c.Mask != null) { ch = c.Mask.Value.Item3 - c.Mask.Value.Item1; cw = c.Mask.Value.Item4 - c.Mask.Value.Item2; }
+                if (chan == -2 && c.Mask != null) { ch = c.Mask.Value.Bottom - c.Mask.Value.Top; cw = c.Mask.Value.Right - c.Mask.Value.Left; }
                 // Group records and extra channels are never decoded. Their bytes are still
                 // stepped over by length.
                 if (len >= 2 && chan >= -2 && chan <= 2 && cw > 0 && ch > 0 && c.Section == 0)
@@ -602,18 +597,18 @@ public static class Psd
             if (c.Mask is { } mk)
             {
                 // Flag bit 4 means extra mask parameters follow, which a plain mask cannot carry.
-                if ((mk.Item6 & 16) != 0) return Flat("it has masks with density or feather");
+                if ((mk.Flags & 16) != 0) return Flat("it has masks with density or feather");
                 layer.Mask = new byte[w * h];
                 // Pixels outside the mask bounds take its fill colour.
-                Array.Fill(layer.Mask, (byte)Math.Clamp(mk.Item5, 0, 255));
-                var mw = mk.Item4 - mk.Item2; var mh = mk.Item3 - mk.Item1;
-                var my0 = Math.Max(0, -mk.Item1); var my1 = Math.Min(mh, h - mk.Item1);
-                var mx0 = Math.Max(0, -mk.Item2); var mx1 = Math.Min(mw, w - mk.Item2);
+                Array.Fill(layer.Mask, (byte)Math.Clamp(mk.Fill, 0, 255));
+                var mw = mk.Right - mk.Left; var mh = mk.Bottom - mk.Top;
+                var my0 = Math.Max(0, -mk.Top); var my1 = Math.Min(mh, h - mk.Top);
+                var mx0 = Math.Max(0, -mk.Left); var mx1 = Math.Min(mw, w - mk.Left);
                 if (chs.TryGetValue(-2, out var ma) && mw > 0 && mh > 0 && my0 < my1 && mx0 < mx1)
                     for (var y = my0; y < my1; y++)
                         for (var x = mx0; x < mx1; x++)
-                            layer.Mask[(mk.Item1 + y) * w + mk.Item2 + x] = ma[y * mw + x];
-                layer.MaskOn = (mk.Item6 & 2) == 0;
+                            layer.Mask[(mk.Top + y) * w + mk.Left + x] = ma[y * mw + x];
+                layer.MaskOn = (mk.Flags & 2) == 0;
             }
             layers.Add(layer);
         }
@@ -696,7 +691,7 @@ public static class Psd
     static long PlaneArea(Rec c, int chan)
     {
         var (cw, ch) = chan == -2 && c.Mask is { } m
-            ? ((long)m.Item4 - m.Item2, (long)m.Item3 - m.Item1)
+            ? ((long)m.Right - m.Left, (long)m.Bottom - m.Top)
             : ((long)c.Right - c.Left, (long)c.Bottom - c.Top);
         // The checked multiply throws OverflowException, which Read turns into a fall-back reason.
         return cw > 0 && ch > 0 ? checked(cw * ch) : 0;
@@ -981,10 +976,7 @@ public static class Psd
         public int Opacity = 255;
         public int Fill = 255;
         public string Name = "";
-        /// <summary>
-        /// Top, left, bottom, right, fill, flags.
-        /// </summary>
-        public (int, int, int, int, int, int)? Mask;
+        public (int Top, int Left, int Bottom, int Right, int Fill, int Flags)? Mask;
     }
 
     sealed class R

@@ -432,7 +432,7 @@ public static class Psd
             {
                 c.Mask = (r.I32(), r.I32(), r.I32(), r.I32(), r.U8(), r.U8());
             }
-            r.P = (int)(mend);
+            r.P = (int)mend;
 
             // Blending ranges: composite plus one (source, dest) range per channel.
             // Anything moved off its default (0,0,255,255) is Blend If, which
@@ -469,7 +469,7 @@ public static class Psd
                               : key.StartsWith('L') || key.StartsWith('M') ? "it is 16- or 32-bit" : "it has layer effects");
                 if (key == "luni" && len >= 4)
                 {
-                    var cnt = (long)r.U32();
+                    var cnt = r.U32();
                     // The count must fit inside the block after its 4-byte length.
                     if (cnt > 0 && cnt * 2 <= len - 4)
                     {
@@ -650,7 +650,7 @@ public static class Psd
         return new(new Doc(w, h, layers), null);
         }
         // A damaged file gives way to the flattened picture instead of failing.
-        catch (Psd.Bad b) { return Flat(b.Message); }
+        catch (Bad b) { return Flat(b.Message); }
         catch (Exception ex) when (ex is IndexOutOfRangeException or ArgumentException or InvalidDataException or OverflowException)
         { return Flat(ex.Message); }
     }
